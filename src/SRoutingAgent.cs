@@ -200,10 +200,9 @@ public class SRoutingAgent : RoutingAgent
                         string[] sVals;
                         try
                         {
-                            // Environment.NewLine.Substring(1, 1) is "\n" on Windows, the same
-                            // separator ReadReg places between multi-string entries; only the
-                            // first entry is used as the mode.
-                            sVals = ReadReg("Mode").Split(Environment.NewLine.Substring(1, 1).ToCharArray());
+                            // "\n" is the separator ReadReg places between multi-string entries;
+                            // only the first entry is used as the mode.
+                            sVals = ReadReg("Mode").Split("\n".ToCharArray());
                             sMode = sVals[0];
                         }
                         catch
@@ -263,7 +262,7 @@ public class SRoutingAgent : RoutingAgent
                             {
                                 // Each registry entry is one group distinguished name, compared in
                                 // full and case-insensitively.
-                                string[] arrGDNs = sGroupDNs.Split(Environment.NewLine.Substring(1, 1).ToCharArray());
+                                string[] arrGDNs = sGroupDNs.Split("\n".ToCharArray());
                                 bFilterOk = MemberOfGroupsAddr(sMail, arrGDNs);
                             }
                         }
@@ -702,7 +701,7 @@ public class SRoutingAgent : RoutingAgent
                 // Adds a separator after every entry except the last: {"A","B"} gives "A\nB".
                 if (vc < Dvs.GetUpperBound(0))
                 {
-                    vl = vl + Environment.NewLine.Substring(1, 1);
+                    vl = vl + "\n";
                 }
                 vc++;
             }
