@@ -122,8 +122,14 @@ public class SRoutingAgent : RoutingAgent
 
                         if (tnefPart != null)
                         {
-                            // The TNEF part is read only when neither header was found.
-                            READ_RECEIPT_FOUND = FindReadReceiptTNEF(tnefPart);
+                            // The TNEF part is read only when neither header was found; a body
+                            // that cannot be read counts as no request.
+                            try
+                            {
+                                READ_RECEIPT_FOUND = FindReadReceiptTNEF(tnefPart);
+                            }
+                            catch
+                            { };
                         }
                     }
                 }
@@ -263,7 +269,12 @@ public class SRoutingAgent : RoutingAgent
                                 // Each registry entry is one group distinguished name, compared in
                                 // full and case-insensitively.
                                 string[] arrGDNs = sGroupDNs.Split("\n".ToCharArray());
-                                bFilterOk = MemberOfGroupsAddr(sMail, arrGDNs);
+                                try
+                                {
+                                    bFilterOk = MemberOfGroupsAddr(sMail, arrGDNs);
+                                }
+                                catch
+                                { };
                             }
                         }
 
@@ -330,7 +341,12 @@ public class SRoutingAgent : RoutingAgent
                             if (tnefPart != null)
                             {
                                 // Rewrites the TNEF body in place without the read-receipt flag.
-                                RemoveReadReceiptTNEF(tnefPart);
+                                try
+                                {
+                                    RemoveReadReceiptTNEF(tnefPart);
+                                }
+                                catch
+                                { };
                             }
 
                             // Remove "MAPI to SMTP" A-D-R
@@ -405,18 +421,16 @@ public class SRoutingAgent : RoutingAgent
 
     /// <summary>
     /// Only the first MapiProperties attribute is examined, and the loop stops after it whether or
-    /// not the property was seen.
+    /// not the property was seen; the property counts as a request only when it is true.
     /// </summary>
     private bool FindReadReceiptTNEF(MimePart tnefPart)
     {
         bool READ_RECEIPT_FOUND = false;
 
-        // Instantiate the TNEF reader
-        Stream tnefContentStream = tnefPart.GetContentReadStream();
-        // A constructor either returns an object or throws, so this null check never fails; a
-        // throw here escapes to the caller uncaught.
-        TnefReader tnefReader = new TnefReader(tnefContentStream);
-        if (tnefReader != null)
+        // Instantiate the TNEF reader; both are closed however reading ends, and a throw goes on
+        // to the caller.
+        using (Stream tnefContentStream = tnefPart.GetContentReadStream())
+        using (TnefReader tnefReader = new TnefReader(tnefContentStream))
         {
             // Parse the body properties
             while (tnefReader.ReadNextAttribute())
@@ -432,7 +446,7 @@ public class SRoutingAgent : RoutingAgent
                             // Read receipt requested?
                             if (propertyReader.PropertyTag == TnefPropertyTag.ReadReceiptRequested)
                             {
-                                READ_RECEIPT_FOUND = true;
+                                READ_RECEIPT_FOUND = propertyReader.ReadValueAsBool();
                                 break;
                             }
                         }
@@ -444,9 +458,6 @@ public class SRoutingAgent : RoutingAgent
                     break;
                 }
             }
-
-            // Close TNEF reader
-            tnefReader.Close();
         }
 
         return READ_RECEIPT_FOUND;
@@ -485,38 +496,47 @@ public class SRoutingAgent : RoutingAgent
             catch
             { };
 
-            if (tnefWriter != null)
+            try
             {
-                // Parse attributes
-                while (tnefReader.ReadNextAttribute())
+                if (tnefWriter != null)
                 {
-                    if (tnefReader.AttributeTag == TnefAttributeTag.MapiProperties)
+                    // Parse attributes
+                    while (tnefReader.ReadNextAttribute())
                     {
-                        // Write out message properties without read receipt request
-                        try
+                        if (tnefReader.AttributeTag == TnefAttributeTag.MapiProperties)
                         {
+                            // Write out message properties without read receipt request; a
+                            // failure ends the copy before the writer is closed, so the part keeps
+                            // its content.
                             tnefWriter.StartAttribute(TnefAttributeTag.MapiProperties, TnefAttributeLevel.Message);
-                            tnefWriter.WriteAllProperties(tnefReader.PropertyReader);
-                            // Written after WriteAllProperties, so this false value follows any
-                            // true value copied from the source.
+                            Microsoft.Exchange.Data.ContentTypes.Tnef.TnefPropertyReader propertyReader = tnefReader.PropertyReader;
+                            while (propertyReader.ReadNextProperty())
+                            {
+                                // The source's flag is not copied, so the false value below is
+                                // the only one.
+                                if (propertyReader.PropertyTag != TnefPropertyTag.ReadReceiptRequested)
+                                {
+                                    tnefWriter.WriteProperty(propertyReader);
+                                }
+                            }
                             tnefWriter.WriteProperty(TnefPropertyTag.ReadReceiptRequested, false);
                         }
-                        catch
-                        { };
+                        else
+                        {
+                            // Write out attribute
+                            tnefWriter.WriteAttribute(tnefReader);
+                        }
                     }
-                    else
-                    {
-                        // Write out attribute
-                        tnefWriter.WriteAttribute(tnefReader);
-                    }
+
+                    // Close TNEF writer
+                    tnefWriter.Close();
                 }
-
-                // Close TNEF writer
-                tnefWriter.Close();
             }
-
-            // Close TNEF reader
-            tnefReader.Close();
+            finally
+            {
+                // Close TNEF reader
+                tnefReader.Close();
+            }
         }
     }
 
@@ -528,19 +548,17 @@ public class SRoutingAgent : RoutingAgent
     {
         bool bRet = false;
 
-        // Get global catalog host name
-        DirectoryEntry entryRootDSE = new DirectoryEntry("GC://rootdse");
-        if (entryRootDSE != null)
+        // Get global catalog host name; each entry and the searcher are disposed however the
+        // lookup ends, and a throw goes on to the caller.
+        using (DirectoryEntry entryRootDSE = new DirectoryEntry("GC://rootdse"))
         {
             // Queries the rootDSE for a global catalog host so the search covers the whole forest.
             string strForestRootDN = entryRootDSE.Invoke("GET", new object[] { "dnshostname" }).ToString();
             string strADpath = @"GC://" + strForestRootDN;
 
-            DirectoryEntry entrySearchRoot = new DirectoryEntry(strADpath);
-            if (entrySearchRoot != null)
+            using (DirectoryEntry entrySearchRoot = new DirectoryEntry(strADpath))
             {
-                DirectorySearcher dsSearch = new DirectorySearcher(entrySearchRoot);
-                if (dsSearch != null)
+                using (DirectorySearcher dsSearch = new DirectorySearcher(entrySearchRoot))
                 {
                     // The leading * also matches any proxy address that merely ends in this one;
                     // the address is escaped so its characters cannot alter the filter.
@@ -548,8 +566,7 @@ public class SRoutingAgent : RoutingAgent
                     SearchResult result = dsSearch.FindOne();
                     if (result != null)
                     {
-                        DirectoryEntry deObj = result.GetDirectoryEntry();
-                        if (deObj != null)
+                        using (DirectoryEntry deObj = result.GetDirectoryEntry())
                         {
                             // Only direct memberOf values are compared; membership through nested
                             // groups is not matched.
@@ -571,17 +588,10 @@ public class SRoutingAgent : RoutingAgent
                             }
 
                             deObj.Close();
-                            deObj.Dispose();
                         }
                     }
-
-                    dsSearch.Dispose();
                 }
-
-                entrySearchRoot.Dispose();
             }
-
-            entryRootDSE.Dispose();
         }
 
         return bRet;
@@ -711,6 +721,10 @@ public class SRoutingAgent : RoutingAgent
         catch
         {
             return "";
+        }
+        finally
+        {
+            rk.Close();
         }
     }
 }

@@ -30,13 +30,23 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
         NoStandardAttributes = 1,
     }
 
-    public class TnefReader
+    /// <summary>
+    /// Reads from a copy of the stream, which gives the property reader each property's bytes;
+    /// Close closes the stream.
+    /// </summary>
+    public class TnefReader : IDisposable
     {
         internal readonly MimeKit.Tnef.TnefReader Inner;
+        private readonly Stream stream;
+        private readonly byte[] data;
 
         public TnefReader(Stream stream)
         {
-            Inner = new MimeKit.Tnef.TnefReader(stream);
+            this.stream = stream;
+            MemoryStream copy = new MemoryStream();
+            stream.CopyTo(copy);
+            data = copy.ToArray();
+            Inner = new MimeKit.Tnef.TnefReader(new MemoryStream(data));
         }
 
         public short AttachmentKey
@@ -51,7 +61,7 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
 
         public TnefPropertyReader PropertyReader
         {
-            get { return new TnefPropertyReader(Inner); }
+            get { return new TnefPropertyReader(Inner, data); }
         }
 
         public bool ReadNextAttribute()
@@ -62,16 +72,25 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
         public void Close()
         {
             Inner.Close();
+            stream.Close();
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
     }
 
     public class TnefPropertyReader
     {
         internal readonly MimeKit.Tnef.TnefReader Reader;
+        private readonly byte[] data;
+        private int start;
 
-        internal TnefPropertyReader(MimeKit.Tnef.TnefReader reader)
+        internal TnefPropertyReader(MimeKit.Tnef.TnefReader reader, byte[] data)
         {
             Reader = reader;
+            this.data = data;
         }
 
         public TnefPropertyTag PropertyTag
@@ -85,7 +104,35 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
 
         public bool ReadNextProperty()
         {
+            SkipValues();
+            start = Reader.StreamOffset;
             return Reader.TnefPropertyReader.ReadNextProperty();
+        }
+
+        public bool ReadValueAsBool()
+        {
+            return Reader.TnefPropertyReader.ReadValueAsBoolean();
+        }
+
+        /// <summary>
+        /// The current property as it was written: tag, name, value count and values.
+        /// </summary>
+        internal byte[] RawProperty()
+        {
+            SkipValues();
+            byte[] property = new byte[Reader.StreamOffset - start];
+            Array.Copy(data, start, property, 0, property.Length);
+            return property;
+        }
+
+        /// <summary>
+        /// Moves past the current property's values, so the reader stands at the next property.
+        /// </summary>
+        private void SkipValues()
+        {
+            while (Reader.TnefPropertyReader.ReadNextValue())
+            {
+            }
         }
     }
 
@@ -119,13 +166,13 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
         }
 
         /// <summary>
-        /// Copies every property of the reader's current attribute as it was.
+        /// Copies the reader's current property as it was.
         /// </summary>
-        public void WriteAllProperties(TnefPropertyReader reader)
+        public void WriteProperty(TnefPropertyReader reader)
         {
-            byte[] data = RawValue(reader.Reader);
-            propertyCount += BitConverter.ToInt32(data, 0);
-            properties.Write(data, 4, data.Length - 4);
+            byte[] property = reader.RawProperty();
+            properties.Write(property, 0, property.Length);
+            propertyCount++;
         }
 
         public void WriteProperty(TnefPropertyTag tag, bool value)

@@ -25,11 +25,20 @@ public class AgentTests
         "eJ8+IjQSAQaQCAAEAAAAAAABAAEAAQOQBgA0AAAAAwAAAB4ANwABAAAAEQAAAFF1YXJ0ZXJseSBy\r\n" +
         "ZXBvcnQAAAAACwApAAEAAAADABcAAQAAAD8HAgKQBgAOAAAAAQD/////AAAAAAAAAAD9Aw==\r\n";
 
-    private const string TnefBody =
+    // The same with ReadReceiptRequested false.
+    private const string TnefNoReceipt =
+        "eJ8+IjQSAQaQCAAEAAAAAAABAAEAAQOQBgA0AAAAAwAAAB4ANwABAAAAEQAAAFF1YXJ0ZXJseSBy\r\n" +
+        "ZXBvcnQAAAAACwApAAAAAAADABcAAQAAAD4HAgKQBgAOAAAAAQD/////AAAAAAAAAAD9Aw==\r\n";
+
+    // Cut off inside the first attribute's header.
+    private const string TnefTruncated = "eJ8+IjQSAQaQCAAEAAAAAA==\r\n";
+
+    private const string TnefPart =
         "Content-Type: multipart/mixed; boundary=b\r\n\r\n" +
         "--b\r\nContent-Type: text/plain\r\n\r\nbody\r\n" +
-        "--b\r\nContent-Type: application/ms-tnef\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Tnef +
-        "--b--\r\n";
+        "--b\r\nContent-Type: application/ms-tnef\r\nContent-Transfer-Encoding: base64\r\n\r\n";
+
+    private const string TnefBody = TnefPart + Tnef + "--b--\r\n";
 
     private const string PlainBody = "Content-Type: text/plain\r\n\r\nbody\r\n";
 
@@ -59,6 +68,9 @@ public class AgentTests
     [Theory]
     [InlineData("Return-Receipt-To: a@example.org\r\n" + PlainBody, true)]
     [InlineData(TnefBody, true)]
+    [InlineData(TnefPart + TnefNoReceipt + "--b--\r\n", false)]
+    [InlineData(TnefPart + TnefTruncated + "--b--\r\n", false)]
+    [InlineData("Disposition-Notification-To: a@example.org\r\n" + TnefPart + TnefTruncated + "--b--\r\n", true)]
     [InlineData(PlainBody, false)]
     [InlineData("X-RRR: true\r\n" + PlainBody, false)]
     [InlineData("Disposition-Notification-To: a@example.org\r\n" + ReportBody, false)]
@@ -86,7 +98,7 @@ public class AgentTests
 
         List<TnefAttributeTag> attributes = new List<TnefAttributeTag>();
         string subject = null;
-        bool? readReceipt = null;
+        List<bool> readReceipts = new List<bool>();
         using (TnefReader reader = new TnefReader(output.BodyParts.OfType<MimePart>().Single(p => p is TnefPart).Content.Open()))
         {
             while (reader.ReadNextAttribute())
@@ -101,7 +113,7 @@ public class AgentTests
                     }
                     else if (property.PropertyTag.Id == TnefPropertyId.ReadReceiptRequested)
                     {
-                        readReceipt = property.ReadValueAsBoolean();
+                        readReceipts.Add(property.ReadValueAsBoolean());
                     }
                 }
             }
@@ -111,7 +123,7 @@ public class AgentTests
 
         Assert.Equal("TnefVersion,MapiProperties,AttachRenderData", string.Join(",", attributes));
         Assert.Equal("Quarterly report", subject);
-        Assert.False(readReceipt);
+        Assert.Equal(new[] { false }, readReceipts);
     }
 
     [Fact]
@@ -156,6 +168,17 @@ public class AgentTests
 
         Assert.Equal(stripped, output.Headers["Disposition-Notification-To"] == null);
         File.Delete(ldif);
+    }
+
+    [Fact]
+    public void GroupMembers_UnreachableDirectory_KeepsTheRequest()
+    {
+        SetPolicy(null, "CN=Sales,OU=Groups,DC=example,DC=com");
+        Environment.SetEnvironmentVariable("GC_LDIF", Path.Combine(Path.GetTempPath(), "rrr-missing.ldif"));
+
+        MimeMessage output = Route(Message("Disposition-Notification-To: a@example.org\r\n" + PlainBody), new string[0], "alice@example.com");
+
+        Assert.Equal("a@example.org", output.Headers["Disposition-Notification-To"]);
     }
 
     /// <summary>
