@@ -69,6 +69,17 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
             return Inner.ReadNextAttribute();
         }
 
+        /// <summary>
+        /// The current attribute's data as it was, up to the end of the stream.
+        /// </summary>
+        internal byte[] RawAttribute()
+        {
+            int offset = Inner.AttributeRawValueStreamOffset;
+            byte[] attribute = new byte[Math.Min(Inner.AttributeRawValueLength, data.Length - offset)];
+            Array.Copy(data, offset, attribute, 0, attribute.Length);
+            return attribute;
+        }
+
         public void Close()
         {
             Inner.Close();
@@ -190,7 +201,7 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
         public void WriteAttribute(TnefReader reader)
         {
             FinishAttribute();
-            WriteAttribute((int)reader.Inner.AttributeLevel, (int)reader.Inner.AttributeTag, RawValue(reader.Inner));
+            WriteAttribute((int)reader.Inner.AttributeLevel, (int)reader.Inner.AttributeTag, reader.RawAttribute());
         }
 
         public void Close()
@@ -226,30 +237,6 @@ namespace Microsoft.Exchange.Data.ContentTypes.Tnef
             output.Write(data.Length);
             output.Write(data);
             output.Write((ushort)checksum);
-        }
-
-        /// <summary>
-        /// The current attribute's data. For an attribute of properties the reader has already
-        /// taken the leading count (rows, for the recipient table), so it is put back first.
-        /// </summary>
-        private static byte[] RawValue(MimeKit.Tnef.TnefReader reader)
-        {
-            MemoryStream data = new MemoryStream();
-            if (reader.StreamOffset > reader.AttributeRawValueStreamOffset)
-            {
-                MimeKit.Tnef.TnefPropertyReader properties = reader.TnefPropertyReader;
-                bool rows = reader.AttributeTag == MimeKit.Tnef.TnefAttributeTag.RecipientTable;
-                data.Write(BitConverter.GetBytes(rows ? properties.RowCount : properties.PropertyCount), 0, 4);
-            }
-
-            byte[] buffer = new byte[4096];
-            int count;
-            while ((count = reader.ReadAttributeRawValue(buffer, 0, buffer.Length)) > 0)
-            {
-                data.Write(buffer, 0, count);
-            }
-
-            return data.ToArray();
         }
     }
 }
