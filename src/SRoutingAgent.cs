@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.DirectoryServices;
 using System.IO;
 using System.Text;
@@ -357,7 +356,7 @@ public class SRoutingAgent : RoutingAgent
                                     // Clearing this property removes the
                                     // Disposition-Notification-To the API exposes; the direct
                                     // header removal below covers any that remain.
-                                    message.DispositionNotificationTo = (EmailRecipient)null;
+                                    message.DispositionNotificationTo = null;
                                 }
                                 catch
                                 { };
@@ -440,7 +439,7 @@ public class SRoutingAgent : RoutingAgent
                     try
                     {
                         // Examine each property
-                        Microsoft.Exchange.Data.ContentTypes.Tnef.TnefPropertyReader propertyReader = tnefReader.PropertyReader;
+                        TnefPropertyReader propertyReader = tnefReader.PropertyReader;
                         while (propertyReader.ReadNextProperty())
                         {
                             // Read receipt requested?
@@ -509,7 +508,7 @@ public class SRoutingAgent : RoutingAgent
                             // failure ends the copy before the writer is closed, so the part keeps
                             // its content.
                             tnefWriter.StartAttribute(TnefAttributeTag.MapiProperties, TnefAttributeLevel.Message);
-                            Microsoft.Exchange.Data.ContentTypes.Tnef.TnefPropertyReader propertyReader = tnefReader.PropertyReader;
+                            TnefPropertyReader propertyReader = tnefReader.PropertyReader;
                             while (propertyReader.ReadNextProperty())
                             {
                                 // The source's flag is not copied, so the false value below is
@@ -570,7 +569,7 @@ public class SRoutingAgent : RoutingAgent
                         {
                             // Only direct memberOf values are compared; membership through nested
                             // groups is not matched.
-                            foreach (string strDG in (IList)deObj.Properties["MemberOf"])
+                            foreach (string strDG in deObj.Properties["MemberOf"])
                             {
                                 foreach (string strDGDN in sDGDNs)
                                 {
@@ -625,7 +624,7 @@ public class SRoutingAgent : RoutingAgent
                         DirectoryEntry deObj = result.GetDirectoryEntry();
                         if (deObj != null)
                         {
-                            foreach (string strDG in (IList)deObj.Properties["MemberOf"])
+                            foreach (string strDG in deObj.Properties["MemberOf"])
                             {
                                 foreach (string strGIn in sDGs)
                                 {
@@ -692,8 +691,7 @@ public class SRoutingAgent : RoutingAgent
     /// </summary>
     private string ReadReg(string KeyName)
     {
-        RegistryKey hklm = Registry.LocalMachine;
-        RegistryKey rk = hklm.OpenSubKey(@"SOFTWARE\GarnoVo\RRR");
+        RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GarnoVo\RRR");
         if (rk == null)
         {
             return "";
