@@ -552,8 +552,8 @@ public class SRoutingAgent : RoutingAgent
         using (DirectoryEntry entryRootDSE = new DirectoryEntry("GC://rootdse"))
         {
             // Queries the rootDSE for a global catalog host so the search covers the whole forest.
-            string strForestRootDN = entryRootDSE.Invoke("GET", new object[] { "dnshostname" }).ToString();
-            string strADpath = @"GC://" + strForestRootDN;
+            string strGCHostName = entryRootDSE.Invoke("GET", new object[] { "dnshostname" }).ToString();
+            string strADpath = @"GC://" + strGCHostName;
 
             using (DirectoryEntry entrySearchRoot = new DirectoryEntry(strADpath))
             {
@@ -608,8 +608,8 @@ public class SRoutingAgent : RoutingAgent
         DirectoryEntry entryRootDSE = new DirectoryEntry("GC://rootdse");
         if (entryRootDSE != null)
         {
-            string strForestRootDN = entryRootDSE.Invoke("GET", new object[] { "dnshostname" }).ToString();
-            string strADpath = @"GC://" + strForestRootDN;
+            string strGCHostName = entryRootDSE.Invoke("GET", new object[] { "dnshostname" }).ToString();
+            string strADpath = @"GC://" + strGCHostName;
 
             DirectoryEntry entrySearchRoot = new DirectoryEntry(strADpath);
             if (entrySearchRoot != null)
@@ -689,7 +689,7 @@ public class SRoutingAgent : RoutingAgent
     /// Reads a multi-string value, with the name upper-cased, under HKLM\SOFTWARE\GarnoVo\RRR and
     /// joins its entries with "\n"; a missing key, missing value or wrong type yields "".
     /// </summary>
-    private string ReadReg(string KeyName)
+    private string ReadReg(string valueName)
     {
         RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\GarnoVo\RRR");
         if (rk == null)
@@ -699,7 +699,7 @@ public class SRoutingAgent : RoutingAgent
 
         try
         {
-            string[] Dvs = (string[])rk.GetValue(KeyName.ToUpper());
+            string[] Dvs = (string[])rk.GetValue(valueName.ToUpper());
             string vl = "";
             int vc = 0;
 
